@@ -1,0 +1,34 @@
+using System;
+using System.IO;
+using System.Reflection;
+using log4net;
+
+namespace RESTfulEngine.BusinessLogic {
+    public static class AssemblyLoader {
+        static readonly ILog Log = LogManager.GetLogger(typeof(AssemblyLoader));
+
+        /// <summary>
+        /// Creates an instance of a class held in a custom dll.
+        /// </summary>
+        /// <param name="pathAndAssembly">to load from (ex: "..\..\WindwardRepository.dll!WindwardRepository.LogRepository")</param>
+        /// <returns></returns>
+        public static T Load<T>(string pathAndAssembly) {
+            if (string.IsNullOrEmpty(pathAndAssembly))
+                return default(T);
+            Log.Info("Reading in custom dll: " + pathAndAssembly);
+            if (pathAndAssembly.Contains("!")) {
+                try {
+                    var dll = pathAndAssembly.Substring(0, pathAndAssembly.IndexOf('!'));
+                    var asembly = Assembly.LoadFrom(dll);
+                    var className = pathAndAssembly.Substring(pathAndAssembly.IndexOf('!') + 1);
+                    T t = (T)Activator.CreateInstance(asembly.GetType(className));
+                    return  t;
+                } catch (FileNotFoundException ex) {
+                    Log.Fatal("Could not load custom dll " + pathAndAssembly, ex);
+                    throw;
+                }
+            }
+            return default(T);
+        }
+    }
+}

@@ -1,0 +1,47 @@
+using System.Web.Http;
+using System.Web.Http.Description;
+using log4net;
+using WindwardModels;
+
+namespace RESTfulEngine.Controllers {
+    public class VersionController : ControllerBase {
+
+        static readonly ILog Log = LogManager.GetLogger(typeof(VersionController));
+
+        /// <summary>
+        /// Returns the versions of the engine and service.
+        /// </summary>
+        /// <returns></returns>
+        [Route("v1/version")]
+        [HttpGet]
+        [ApiExplorerSettings(IgnoreApi = true)]
+        public VersionInfo VersionV1() {
+            var versionInfo = new VersionInfo() {
+                ServerApiVersion = "1.2.0"
+            };
+            return versionInfo;
+        }
+
+        /// <summary>
+        /// Returns the versions of the engine and service.
+        /// </summary>
+        /// <returns></returns>
+        [Route("v2/version")]
+        [HttpGet]
+        public VersionInfo VersionV2()
+        {
+            var versionInfo = new VersionInfo()
+            {
+                ServerApiVersion = "2.0.0.0",
+                EngineVersion = net.obteren.api.csharp.Report.Version,
+                ServiceVersion = "26.3.0"
+            };
+            if (Log.IsDebugEnabled)
+            {
+                Log.Debug(string.Format("Version Get() = {0}", versionInfo));
+            }
+            return versionInfo;
+        }
+
+    }
+}
