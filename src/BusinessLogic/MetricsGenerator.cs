@@ -2,7 +2,7 @@ using log4net;
 using net.obteren.api.csharp;
 using RESTfulEngine.Controllers;
 using System;
-using ObterenModels;
+using WindwardModels;
 
 namespace RESTfulEngine.BusinessLogic
 {

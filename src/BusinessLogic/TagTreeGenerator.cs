@@ -4,7 +4,7 @@ using System;
 using System.IO;
 using System.Web;
 using net.obteren.api.csharp;
-using ObterenModels;
+using WindwardModels;
 
 namespace RESTfulEngine.BusinessLogic
 {

@@ -367,7 +367,7 @@ namespace RESTfulEngine.DocumentRepository
         /// <param name="error">The error that occured.</param>
         public void SaveError(Template template, ServiceError error)
         {
-            if (error.Type == "net.windward.util.LicenseException")
+            if (error.Type == typeof(net.obteren.util.LicenseException).FullName)
             {
                 FileSystemUtils.WriteDataContractToFile(error, FileSystemUtils.GetFullFilename(template.Guid + ".licenceError"));
             }
