@@ -10,7 +10,6 @@ using log4net.Config;
 using Kailua.net.windward.utils;
 using net.obteren.util;
 using net.obteren.api.csharp;
-using java = global::java;
 using api = global::net.obteren.api.csharp;
 using models = WindwardModels;
 using RESTfulEngine.DocumentRepository;

@@ -2,7 +2,6 @@ using log4net;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using java.nio.file;
 using WindwardModels;
 using net.obteren.util.AccessProviders;
 using net.obteren.util;
