@@ -117,6 +117,7 @@ namespace RESTfulEngine.BusinessLogic
         public void DeleteResource(string id)
         {
             id = NormalizeResourceId(id);
+            tempCache.remove(id);
             repo.DeleteResource(id);
             Log.Debug($"Deleted template {{{id}}} from cache repository.");
         }

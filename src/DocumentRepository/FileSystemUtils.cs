@@ -125,7 +125,9 @@ namespace RESTfulEngine.DocumentRepository
         public static CachedResource convertResoucreFromJavaModel(access.CachedResource resource)
         {
             // Copies the four fields across unchanged. Data is assigned by reference, so both
-            // models share the same buffer.
+            // models share the same buffer. A missing resource stays missing.
+            if (resource == null)
+                return null;
             CachedResource wResource = new CachedResource()
             {
                  Data = resource.Data
