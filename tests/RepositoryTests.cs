@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using net.obteren.util;
+using Newtonsoft.Json;
+using RESTfulEngine.DocumentRepository;
+using WindwardModels;
+using WindwardRepository;
+using Xunit;
+
+namespace RESTfulEngine.Tests
+{
+    /// <summary>The rules of the file-system job repository.</summary>
+    public class RepositoryTests : Service
+    {
+        private static RepositoryStatus.JOB_STATUS? StatusOf(IRepository repository, string guid)
+        {
+            return repository.GetReportStatus(guid)?.JobStatus;
+        }
+
+        [Fact]
+        public void RequestMovesPendingGeneratingCompleted()
+        {
+            OnOwnRepository(repository =>
+            {
+                var template = new Template
+                {
+                    Data = Hello, OutputFormat = "PDF", LicenseFromHeader = "key", Tag = "t", Timeout = 5,
+                    Properties = new[] { new Property { Name = "n", Value = "v" } },
+                    Parameters = new[] { new Parameter { Name = "p", WrappedValue = new ParameterValue { Value = 3L } } },
+                    Datasources = new[] { new Datasource { Name = "d", Type = "xml", Data = Hello, Datasets = new[] { new Dataset { Name = "s", Query = "q" } } } }
+                };
+                string guid = repository.CreateRequest(template, RepositoryStatus.REQUEST_TYPE.Document);
+                Assert.True(Eventually(() => StatusOf(repository, guid) == RepositoryStatus.JOB_STATUS.pending));
+
+                RepositoryRequest request = repository.TakeRequest();
+                Assert.Equal(RepositoryStatus.REQUEST_TYPE.Document, request.Type);
+                Assert.Equal(JsonConvert.SerializeObject(template), JsonConvert.SerializeObject(request.Template));
+                Assert.Equal(RepositoryStatus.JOB_STATUS.generating, StatusOf(repository, guid));
+                Assert.Null(repository.TakeRequest());
+
+                repository.SaveReport(request.Template, new Document { Guid = guid, Data = Hello });
+                Assert.Equal(RepositoryStatus.JOB_STATUS.completed, StatusOf(repository, guid));
+                Assert.Equal(Hello, repository.GetReport(guid).Data);
+                Assert.Equal(Hello, File.ReadAllBytes(FileSystemUtils.GetFullFilename(guid + ".pdf")));
+            });
+        }
+
+        [Fact]
+        public void ShutDownPutsGeneratingJobBackToPending()
+        {
+            OnOwnRepository(repository =>
+            {
+                string guid = repository.CreateRequest(new Template { Data = Hello }, RepositoryStatus.REQUEST_TYPE.Metrics);
+                Assert.True(Eventually(() => StatusOf(repository, guid) == RepositoryStatus.JOB_STATUS.pending));
+                Assert.Equal(guid, repository.TakeRequest().Template.Guid);
+
+                repository.ShutDown();
+                Assert.Equal(RepositoryStatus.JOB_STATUS.pending, StatusOf(repository, guid));
+                Assert.Equal(RepositoryStatus.REQUEST_TYPE.Metrics, repository.TakeRequest().Type);
+            });
+        }
+
+        [Fact]
+        public void ErrorsAreStoredAndReportedAsError()
+        {
+            OnOwnRepository(repository =>
+            {
+                var licence = new Template { Guid = Guid.NewGuid().ToString() };
+                repository.SaveError(licence, new ServiceError(new LicenseException("refused")));
+                var other = new Template { Guid = Guid.NewGuid().ToString() };
+                repository.SaveError(other, new ServiceError(new InvalidOperationException("broken")));
+
+                Assert.True(File.Exists(FileSystemUtils.GetFullFilename(licence.Guid + ".licenceError")));
+                Assert.True(File.Exists(FileSystemUtils.GetFullFilename(other.Guid + ".error")));
+                Assert.Equal(RepositoryStatus.JOB_STATUS.error, StatusOf(repository, licence.Guid));
+                Assert.Equal(RepositoryStatus.JOB_STATUS.error, StatusOf(repository, other.Guid));
+                Assert.Equal("refused", repository.GetError(licence.Guid).Message);
+                Assert.Equal(typeof(InvalidOperationException).FullName, repository.GetError(other.Guid).Type);
+            });
+        }
+
+        [Fact]
+        public void CachedTemplateSavesReadsBackAndDeletesOnce()
+        {
+            OnOwnRepository(repository =>
+            {
+                repository.SaveTemplate(new CachedResource { ResourceID = "letter", Data = Hello, FileType = "docx" });
+                Assert.ThrowsAny<Exception>(() => repository.SaveTemplate(new CachedResource { ResourceID = "letter", Data = Hello }));
+                CachedResource read = repository.GetResource("letter");
+                Assert.Equal(Hello, read.Data);
+                Assert.Equal("docx", read.FileType);
+
+                repository.DeleteResource("letter");
+                Assert.Null(repository.GetResource("letter"));
+                Assert.Throws<FileNotFoundException>(() => repository.DeleteResource("letter"));
+            });
+        }
+    }
+}
