@@ -91,19 +91,11 @@ namespace net.obteren.api.csharp
         }
     }
 
-    public class JsonXpathDataSourceImpl : DataSourceImpl
+    public class JsonXpathDataSourceImpl : JsonDataSourceImpl
     {
-        public enum MODE { JSONDATASOURCE_CONNECTION }
+        public JsonXpathDataSourceImpl(string connectionString, MODE mode) : base(connectionString, mode) { }
 
-        public JsonXpathDataSourceImpl(string connectionString, MODE mode)
-        {
-            ConnectionString = connectionString;
-        }
-
-        public JsonXpathDataSourceImpl(Stream data)
-        {
-            Data = data;
-        }
+        public JsonXpathDataSourceImpl(Stream data) : base(data) { }
     }
 
     public class ODataDataSourceImpl : DataSourceImpl

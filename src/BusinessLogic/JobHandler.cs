@@ -49,7 +49,7 @@ namespace RESTfulEngine.BusinessLogic
                 }
                 catch (Exception ex)
                 {
-                    Log.Error("Taking the next job failed", ex);
+                    Log.Error("Running the queued jobs failed", ex);
                 }
             }
             if (Log.IsDebugEnabled) Log.Debug("JobHandler worker stopped");
