@@ -47,19 +47,26 @@ namespace RESTfulEngine.DocumentRepository
         /// <param name="filename">Destination filename.</param>
         public static void WriteDataContractToFile(object data, string filename)
         {
-            using ( Stream stream = new FileStream(filename, FileMode.Create, FileAccess.Write) )
+            // The object is written beside the file and then moved into place whole, so that a job's
+            // status never shows a file that a reader would find half written.
+            string temporary = filename + ".tmp";
+            using ( Stream stream = new FileStream(temporary, FileMode.Create, FileAccess.Write) )
             {
                 using ( XmlDictionaryWriter xdw = XmlDictionaryWriter.CreateTextWriter(stream, Encoding.UTF8) )
                 {
                     System.Runtime.Serialization.DataContractSerializer dcs =
                         new System.Runtime.Serialization.DataContractSerializer(data.GetType());
 
-                    // Any existing file is truncated. The document is written as UTF-8 with an XML
+                    // Any existing file is replaced. The document is written as UTF-8 with an XML
                     // declaration, and disposing the writer flushes it before the stream closes.
                     xdw.WriteStartDocument();
                     dcs.WriteObject(xdw, data);
                 }
             }
+            if ( File.Exists(filename) )
+                File.Replace(temporary, filename, null);
+            else
+                File.Move(temporary, filename);
         }
 
         public static void WriteDataToFile(byte[] data, string fileName)
