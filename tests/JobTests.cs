@@ -11,6 +11,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web;
 using net.obteren.util;
+using Newtonsoft.Json.Linq;
 using RESTfulEngine.Controllers;
 using RESTfulEngine.DocumentRepository;
 using WindwardCustomProcessing;
@@ -147,14 +148,12 @@ namespace RESTfulEngine.Tests
             var document = Json(Send(HttpMethod.Get, "v2/document/" + guid));
             Assert.Equal(Hello, Bytes(document["Pages"][0]));
             Assert.Equal(1, document["Pages"].Count());
-            Assert.Equal(JTokenNull, document["Data"].Type);
+            Assert.Equal(JTokenType.Null, document["Data"].Type);
 
             guid = PostDocument(new { Data = Hello, OutputFormat = "prn" });
             Assert.Equal(HttpStatusCode.InternalServerError, StatusOf("v2/document/" + guid + "/status", HttpStatusCode.InternalServerError));
             Assert.Contains("MainPrinter", (string)Json(Send(HttpMethod.Get, "v2/document/" + guid))["Message"]);
         }
-
-        private const Newtonsoft.Json.Linq.JTokenType JTokenNull = Newtonsoft.Json.Linq.JTokenType.Null;
 
         [Fact]
         public void CallbackIsPostedWhenTheJobCompletes()
