@@ -224,6 +224,10 @@ namespace RESTfulEngine.Tests
                 string guid = PostDocument(new { Data = Hello, OutputFormat = "txt" });
                 Assert.Equal(HttpStatusCode.Found, StatusOf("v2/document/" + guid + "/status", HttpStatusCode.Found));
                 Assert.Equal(Hello, Send(HttpMethod.Get, "v2/document/" + guid + "/file").Content.ReadAsByteArrayAsync().Result);
+
+                guid = (string)Json(Send(HttpMethod.Post, "v1/reports", new { data = Hello, outType = "txt", async = true }))["Guid"];
+                Assert.Equal(HttpStatusCode.OK, StatusOf("v1/reports/" + guid + "/status", HttpStatusCode.OK));
+                Assert.Equal(Hello, Bytes(Json(Send(HttpMethod.Get, "v1/reports/" + guid))["Data"]));
             }
             finally
             {

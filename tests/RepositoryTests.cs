@@ -30,9 +30,8 @@ namespace RESTfulEngine.Tests
                     Datasources = new[] { new Datasource { Name = "d", Type = "xml", Data = Hello, Datasets = new[] { new Dataset { Name = "s", Query = "q" } } } }
                 };
                 string guid = repository.CreateRequest(template, RepositoryStatus.REQUEST_TYPE.Document);
-                Assert.True(Eventually(() => StatusOf(repository, guid) == RepositoryStatus.JOB_STATUS.pending));
-
-                RepositoryRequest request = repository.TakeRequest();
+                RepositoryRequest request = null;
+                Assert.True(Eventually(() => (request = repository.TakeRequest()) != null));
                 Assert.Equal(RepositoryStatus.REQUEST_TYPE.Document, request.Type);
                 Assert.Equal(JsonConvert.SerializeObject(template), JsonConvert.SerializeObject(request.Template));
                 Assert.Equal(RepositoryStatus.JOB_STATUS.generating, StatusOf(repository, guid));
@@ -51,12 +50,36 @@ namespace RESTfulEngine.Tests
             OnOwnRepository(repository =>
             {
                 string guid = repository.CreateRequest(new Template { Data = Hello }, RepositoryStatus.REQUEST_TYPE.Metrics);
-                Assert.True(Eventually(() => StatusOf(repository, guid) == RepositoryStatus.JOB_STATUS.pending));
-                Assert.Equal(guid, repository.TakeRequest().Template.Guid);
+                RepositoryRequest request = null;
+                Assert.True(Eventually(() => (request = repository.TakeRequest()) != null));
+                Assert.Equal(guid, request.Template.Guid);
 
                 repository.ShutDown();
                 Assert.Equal(RepositoryStatus.JOB_STATUS.pending, StatusOf(repository, guid));
                 Assert.Equal(RepositoryStatus.REQUEST_TYPE.Metrics, repository.TakeRequest().Type);
+            });
+        }
+
+        [Fact]
+        public void NewJobIsPendingAtOnceWithItsPerformanceRecord()
+        {
+            OnOwnRepository(repository =>
+            {
+                // Once shut down, its worker writes no more job files: the new job stays queued.
+                repository.ShutDown();
+                FileSystemUtils.PerfLogging = true;
+                try
+                {
+                    string guid = repository.CreateRequest(new Template { Data = Hello }, RepositoryStatus.REQUEST_TYPE.Document);
+                    Assert.Equal(RepositoryStatus.JOB_STATUS.pending, StatusOf(repository, guid));
+                    Assert.True(File.Exists(FileSystemUtils.GetFullFilename(guid + ".docPerformance")));
+                }
+                finally
+                {
+                    FileSystemUtils.PerfLogging = false;
+                }
+                string unrecorded = Guid.NewGuid().ToString();
+                Assert.Equal(unrecorded, repository.GetDocumentPerformance(unrecorded).Guid);
             });
         }
 

@@ -402,21 +402,8 @@ namespace RESTfulEngine.Controllers {
         /// <returns>generated document</returns>
         private IHttpActionResult ProcessTemplateV2(Template template) {
             try {
+                // the repository writes the job's performance record before the job can start
                 string guid = Repository.CreateRequest(template, WindwardRepository.RepositoryStatus.REQUEST_TYPE.Document);
-                if (DocumentRepository.FileSystemUtils.PerfLogging)
-                {
-                    var perf = new DocumentPerformance(template.Guid);
-                    try
-                    {
-                        Repository.SaveDocumentPerformanceObject(perf, template.Guid);
-                    }
-                    catch (NotImplementedException ex)
-                    {
-                        Log.Debug("No implementation found for Repository.SaveDocumentPerformanceObject in repository implementation. Trying our implementation... \n" + ex);
-                        var perfFilename = DocumentRepository.FileSystemUtils.GetFullFilename(guid + ".docPerformance");
-                        DocumentRepository.FileSystemUtils.WriteDataContractToFile(perf, perfFilename);
-                    }
-                }
                 return Content(HttpStatusCode.Accepted, new Document() { Guid = guid, Tag = template.Tag });
             }
             catch (Exception ex) {

@@ -151,8 +151,9 @@ namespace RESTfulEngine.DocumentRepository
 
         private void SaveNewRequests()
         {
+            // a job leaves the queue only once its file is written, so its status is always found
             Tuple<Template, RepositoryStatus.REQUEST_TYPE> jt;
-            while (this.queueRequests.TryDequeue(out jt))
+            while (this.queueRequests.TryPeek(out jt))
             {
                 try
                 {
@@ -163,6 +164,7 @@ namespace RESTfulEngine.DocumentRepository
                 {
                     Log.Error("Error trying to save request " + jt.Item1.Guid + " to disk. Job lost.", ex);
                 }
+                this.queueRequests.TryDequeue(out jt);
             }
 
             if (JobHandler != null)
@@ -257,6 +259,8 @@ namespace RESTfulEngine.DocumentRepository
                 if (template.OutputFormat != null)
                     template.OutputFormat = template.OutputFormat.ToLower();
                 template.Guid = Guid.NewGuid().ToString();
+                if (FileSystemUtils.PerfLogging && requestType == RepositoryStatus.REQUEST_TYPE.Document)
+                    SaveDocumentPerformanceObject(new DocumentPerformance(template.Guid), template.Guid);
                 this.queueRequests.Enqueue(new Tuple<Template, RepositoryStatus.REQUEST_TYPE>(template, requestType));
                 this.eventSignal.Set();
                 return template.Guid;
@@ -450,6 +454,11 @@ namespace RESTfulEngine.DocumentRepository
             {
                 guid = GuidUtils.ValidateGuid(guid, "guid");
 
+                // a job that is still queued has no file yet
+                var queued = this.queueRequests.FirstOrDefault(q => q.Item1.Guid == guid);
+                if (queued != null)
+                    return new RequestStatus(RepositoryStatus.JOB_STATUS.pending, queued.Item2);
+
                 List<RequestStatus> statuses = new List<RequestStatus>();
                 foreach (string s in Directory.EnumerateFiles(ReportsDir, guid + ".*"))
                 {
@@ -615,6 +624,9 @@ namespace RESTfulEngine.DocumentRepository
         {
             guid = GuidUtils.ValidateGuid(guid, "guid");
 
+            // a job queued while performance logging was off has no record: it starts one now
+            if (!File.Exists(FileSystemUtils.GetFullFilename(guid + ".docPerformance")))
+                return new DocumentPerformance(guid);
             DocumentPerformance dp = (DocumentPerformance)FileSystemUtils.ReadDataContractFromFile(FileSystemUtils.GetFullFilename(guid + ".docPerformance"), typeof(DocumentPerformance));
             return dp;
         }
