@@ -156,22 +156,63 @@ namespace RESTfulEngine.Tests
         }
 
         [Fact]
-        public void CallbackIsPostedWhenTheJobCompletes()
+        public void HyphenateAndCopyMetadataMustBeKnownValues()
+        {
+            string guid = PostDocument(new { Data = Hello, OutputFormat = "txt", Hyphenate = " On", CopyMetadata = "NoDataSource" });
+            Assert.Equal(HttpStatusCode.Found, StatusOf("v2/document/" + guid + "/status", HttpStatusCode.Found));
+
+            guid = PostDocument(new { Data = Hello, OutputFormat = "txt", Hyphenate = "sometimes" });
+            Assert.Equal(HttpStatusCode.InternalServerError, StatusOf("v2/document/" + guid + "/status", HttpStatusCode.InternalServerError));
+            Assert.Equal("Invalid Hyphenate value: [sometimes]", (string)Json(Send(HttpMethod.Get, "v2/document/" + guid))["Message"]);
+        }
+
+        /// <summary>Listens on a free port of this machine for the jobs' callbacks.</summary>
+        private static HttpListener Listen(out string prefix)
         {
             var port = new TcpListener(IPAddress.Loopback, 0);
             port.Start();
-            string prefix = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
+            prefix = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
             port.Stop();
-            using (var listener = new HttpListener())
+            var listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            return listener;
+        }
+
+        /// <summary>Waits for the next callback and returns the path that it was posted to.</summary>
+        private static string NextCallback(HttpListener listener, out HttpListenerContext call)
+        {
+            Task<HttpListenerContext> next = listener.GetContextAsync();
+            Assert.True(next.Wait(TimeSpan.FromSeconds(20)));
+            call = next.Result;
+            Assert.Equal("POST", call.Request.HttpMethod);
+            return call.Request.Url.AbsolutePath;
+        }
+
+        [Fact]
+        public void CallbackIsPostedWhenTheJobCompletes()
+        {
+            using (var listener = Listen(out string prefix))
             {
-                listener.Prefixes.Add(prefix);
-                listener.Start();
-                Task<HttpListenerContext> call = listener.GetContextAsync();
                 string guid = PostDocument(new { Data = Hello, OutputFormat = "txt", Callback = prefix + "done/{guid}" });
-                Assert.True(call.Wait(TimeSpan.FromSeconds(20)));
-                Assert.Equal("POST", call.Result.Request.HttpMethod);
-                Assert.Equal("/done/" + guid, call.Result.Request.Url.AbsolutePath);
-                call.Result.Response.Close();
+                Assert.Equal("/done/" + guid, NextCallback(listener, out HttpListenerContext call));
+                call.Response.Close();
+            }
+        }
+
+        /// <summary>Runs a test with the postProcessor setting naming the class.</summary>
+        private static void WithPostProcessor(Type postProcessor, Action test)
+        {
+            NameValueCollection settings = ConfigurationManager.AppSettings;
+            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
+            settings["postProcessor"] = postProcessor.Assembly.Location + "!" + postProcessor.FullName;
+            try
+            {
+                test();
+            }
+            finally
+            {
+                settings.Remove("postProcessor");
             }
         }
 
@@ -188,19 +229,43 @@ namespace RESTfulEngine.Tests
         [Fact]
         public void PostProcessorChangesTheDocument()
         {
-            NameValueCollection settings = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
-            settings["postProcessor"] = typeof(ReversingPostProcessor).Assembly.Location + "!" + typeof(ReversingPostProcessor).FullName;
-            try
+            WithPostProcessor(typeof(ReversingPostProcessor), () =>
             {
                 string guid = PostDocument(new { Data = Hello, OutputFormat = "txt" });
                 Assert.Equal(HttpStatusCode.Found, StatusOf("v2/document/" + guid + "/status", HttpStatusCode.Found));
                 Assert.Equal(Hello.Reverse(), Send(HttpMethod.Get, "v2/document/" + guid + "/file").Content.ReadAsByteArrayAsync().Result);
-            }
-            finally
+            });
+        }
+
+        /// <summary>Fails on every document.</summary>
+        public class FailingPostProcessor : IDocumentPostProcessor
+        {
+            public Task<CustomDocument> Process(CustomDocument document)
             {
-                settings.Remove("postProcessor");
+                throw new InvalidOperationException("post-processing failed");
             }
+        }
+
+        [Fact]
+        public void PostProcessorThatFailsEndsTheJobInItsErrorWithOneCallback()
+        {
+            WithPostProcessor(typeof(FailingPostProcessor), () =>
+            {
+                using (var listener = Listen(out string prefix))
+                {
+                    string failed = PostDocument(new { Data = Hello, OutputFormat = "txt", Callback = prefix + "{guid}" });
+                    Assert.Equal("/" + failed, NextCallback(listener, out HttpListenerContext call));
+                    // The one worker runs the next job only after every callback of this one.
+                    string next = PostDocument(new { Data = Hello, OutputFormat = "txt", Callback = prefix + "{guid}" });
+                    call.Response.Close();
+                    Assert.Equal("/" + next, NextCallback(listener, out call));
+                    call.Response.Close();
+
+                    var error = Send(HttpMethod.Get, "v2/document/" + failed);
+                    Assert.Equal(HttpStatusCode.InternalServerError, error.StatusCode);
+                    Assert.Equal("post-processing failed", (string)Json(error)["Message"]);
+                }
+            });
         }
 
         [Fact]

@@ -394,10 +394,11 @@ namespace RESTfulEngine.BusinessLogic
                 }
                 return datasources;
             }
-            finally {
+            catch {
                 foreach (var kvp in datasources) {
                     kvp.Value.Close();
                 }
+                throw;
             }
         }
 
@@ -610,6 +611,8 @@ namespace RESTfulEngine.BusinessLogic
 
             //Should always return a value
             Report.TEMPLATE_TYPE templateType = GetTemplateFormat(template.Format);
+            SetupHyphenate(report, template.Hyphenate);
+            SetupCopyMetadata(report, template.CopyMetadata);
             
             report.ProcessSetup(templateType, Controllers.ControllerBase.ResourceCache);
         }
@@ -789,7 +792,6 @@ namespace RESTfulEngine.BusinessLogic
             }
             catch (Exception ex) {
                 Log.Fatal("Error thrown during custom processing of document: " + template.Guid, ex);
-                Controllers.ControllerBase.Repository.SaveError(template, new ServiceError(ex));
                 throw;
             }
         }

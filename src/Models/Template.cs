@@ -49,6 +49,12 @@ namespace WindwardModels
 
         public string Version { get; set; }
 
+        /// <summary>off, template or on.</summary>
+        public string Hyphenate { get; set; }
+
+        /// <summary>never, always or nodatasource: when to copy the template's metadata to the document.</summary>
+        public string CopyMetadata { get; set; }
+
         /// <summary>The licence that the request's header carried.</summary>
         public string LicenseFromHeader { get; set; }
 
