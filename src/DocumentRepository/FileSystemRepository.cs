@@ -625,9 +625,10 @@ namespace RESTfulEngine.DocumentRepository
             guid = GuidUtils.ValidateGuid(guid, "guid");
 
             // a job queued while performance logging was off has no record: it starts one now
-            if (!File.Exists(FileSystemUtils.GetFullFilename(guid + ".docPerformance")))
+            string path = FileSystemUtils.GetFullFilename(guid + ".docPerformance");
+            if (!File.Exists(path))
                 return new DocumentPerformance(guid);
-            DocumentPerformance dp = (DocumentPerformance)FileSystemUtils.ReadDataContractFromFile(FileSystemUtils.GetFullFilename(guid + ".docPerformance"), typeof(DocumentPerformance));
+            DocumentPerformance dp = (DocumentPerformance)FileSystemUtils.ReadDataContractFromFile(path, typeof(DocumentPerformance));
             return dp;
         }
         #endregion
