@@ -107,7 +107,7 @@ namespace RESTfulEngine.Tests
             string id = "letter-" + Guid.NewGuid().ToString("N");
             Assert.Equal(HttpStatusCode.Accepted, Send(HttpMethod.Post, "v2/templates", new { ResourceID = id, Data = Hello, FileType = "txt" }).StatusCode);
             var found = Send(HttpMethod.Get, "v2/templates/" + id);
-            Assert.Equal(HttpStatusCode.Found, found.StatusCode);
+            Assert.Equal(HttpStatusCode.OK, found.StatusCode);
             Assert.Equal(Hello, Bytes(Json(found)["Data"]));
 
             string guid = PostDocument(new { ConnectionString = "file://templates/" + id, OutputFormat = "txt" });

@@ -71,7 +71,7 @@ namespace RESTfulEngine.Controllers
                 //Return the template if it exists, otherwise return an error
                 if (template != null)
                 {
-                    return Content(HttpStatusCode.Found, template);
+                    return Ok(template);
                 }
                 else
                 {
