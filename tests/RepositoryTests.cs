@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using net.obteren.util;
 using Newtonsoft.Json;
 using RESTfulEngine.DocumentRepository;
@@ -60,17 +62,40 @@ namespace RESTfulEngine.Tests
             });
         }
 
+        /// <summary>Holds the repository's worker once it has written a job file, until the test lets it go.</summary>
+        private class HoldingJobHandler : IJobHandler
+        {
+            public readonly ManualResetEventSlim Holding = new ManualResetEventSlim(), Go = new ManualResetEventSlim();
+
+            public void Signal()
+            {
+                if (!Directory.EnumerateFiles(FileSystemUtils.ReportsDir, "*.pending").Any())
+                    return;
+                Holding.Set();
+                Go.Wait();
+            }
+
+            public void ShutDown()
+            {
+            }
+        }
+
         [Fact]
-        public void NewJobIsPendingAtOnceWithItsPerformanceRecord()
+        public void NewJobIsPendingAtOnceWithItsPerformanceRecordAndKeptThroughShutDown()
         {
             OnOwnRepository(repository =>
             {
-                // Once shut down, its worker writes no more job files: the new job stays queued.
-                repository.ShutDown();
+                var handler = new HoldingJobHandler();
+                repository.SetJobHandler(handler);
+                repository.CreateRequest(new Template { Data = Hello }, RepositoryStatus.REQUEST_TYPE.Metrics);
+                Assert.True(handler.Holding.Wait(TimeSpan.FromSeconds(20)));
+
+                // While the worker is held, the new job stays queued.
                 FileSystemUtils.PerfLogging = true;
+                string guid;
                 try
                 {
-                    string guid = repository.CreateRequest(new Template { Data = Hello }, RepositoryStatus.REQUEST_TYPE.Document);
+                    guid = repository.CreateRequest(new Template { Data = Hello }, RepositoryStatus.REQUEST_TYPE.Document);
                     Assert.Equal(RepositoryStatus.JOB_STATUS.pending, StatusOf(repository, guid));
                     Assert.True(File.Exists(FileSystemUtils.GetFullFilename(guid + ".docPerformance")));
                 }
@@ -80,6 +105,12 @@ namespace RESTfulEngine.Tests
                 }
                 string unrecorded = Guid.NewGuid().ToString();
                 Assert.Equal(unrecorded, repository.GetDocumentPerformance(unrecorded).Guid);
+
+                // Accepted before the stop, it is written all the same.
+                repository.ShutDown();
+                handler.Go.Set();
+                RepositoryRequest request = null;
+                Assert.True(Eventually(() => (request = repository.TakeRequest()) != null && request.Template.Guid == guid));
             });
         }
 

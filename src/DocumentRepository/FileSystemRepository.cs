@@ -17,7 +17,7 @@ namespace RESTfulEngine.DocumentRepository
     {
         private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(FileSystemRepository));
 
-        private readonly bool runningOnIIS;
+        private readonly bool runningOnIIS = System.Web.Hosting.HostingEnvironment.IsHosted;
         private System.Threading.AutoResetEvent eventSignal;
         private bool shutDown;
 
@@ -103,7 +103,7 @@ namespace RESTfulEngine.DocumentRepository
                         {
                             try
                             {
-                                string lock_filename = FileSystemUtils.GetFullFilename(guid + "..lock");
+                                string lock_filename = FileSystemUtils.GetFullFilename(guid + ".lock");
                                 using (new FileStream(lock_filename, FileMode.OpenOrCreate, FileAccess.Read, FileShare.None))
                                 {
                                     File.Move(s, nfilename);
@@ -145,6 +145,9 @@ namespace RESTfulEngine.DocumentRepository
                 }
                 WaitHandle.WaitAny(new[] { eventSignal, ct.WaitHandle }, this.timeSpanCheckOldJobs);
             }
+            // keep the jobs and deletes that were accepted before the stop
+            SaveNewRequests();
+            ProcessDeleteRequests();
 
             if (Log.IsDebugEnabled) Log.Debug("FileSystemRepository management worker stopped");
         }
