@@ -160,21 +160,29 @@ namespace RESTfulEngine.BusinessLogic
                     reportProcess = CreateProcess(outputFormat, templateStream, new MemoryStream());
                 }
 
-                if (template.Properties != null)
+                try
                 {
-                    foreach (var prop in template.Properties)
+                    if (template.Properties != null)
                     {
-                        reportProcess.Properties.Set(prop.Name, prop.Value);
+                        foreach (var prop in template.Properties)
+                        {
+                            reportProcess.Properties.Set(prop.Name, prop.Value);
+                        }
                     }
+                    reportProcess.Timeout = template.Timeout;
+                    reportProcess.TrackImports = template.TrackImports;
+                    SetupProcess(reportProcess, template);
+                    ApplyDatasources(reportProcess, template);
+
+                    reportProcess.ProcessComplete();
+
+                    return reportProcess;
                 }
-                reportProcess.Timeout = template.Timeout;
-                reportProcess.TrackImports = template.TrackImports;
-                SetupProcess(reportProcess, template);
-                ApplyDatasources(reportProcess, template);
-
-                reportProcess.ProcessComplete();
-
-                return reportProcess;
+                catch
+                {
+                    reportProcess.Dispose();
+                    throw;
+                }
             }
         }
 

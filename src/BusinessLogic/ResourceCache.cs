@@ -76,7 +76,7 @@ namespace RESTfulEngine.BusinessLogic
         public string getFileExtension(string filename)
         {
             string key = NormalizeResourceId(filename, true);
-            return getResourceFromCache(key, false).FileType;
+            return getResourceFromCache(key, false)?.FileType;
         }
 
         java.util.Hashtable ICacheHandler.getResourceCache()
@@ -103,8 +103,9 @@ namespace RESTfulEngine.BusinessLogic
                 if (!Uri.TryCreate(resource.ConnectionString, UriKind.Absolute, out sourceUri)
                     || (sourceUri.Scheme != Uri.UriSchemeHttp && sourceUri.Scheme != Uri.UriSchemeHttps))
                     throw new ArgumentException("Resource location must be an absolute http or https URL.", nameof(resource));
-                WebClient webClient = new WebClient();
-                byte[] data = webClient.DownloadData(sourceUri);
+                byte[] data;
+                using (WebClient webClient = new WebClient())
+                    data = webClient.DownloadData(sourceUri);
                 resource.Data = data;
                 resource.ConnectionString = null;
             }

@@ -98,6 +98,8 @@ namespace RESTfulEngine.Controllers {
         [ApiExplorerSettings(IgnoreApi = true)]
         public IHttpActionResult ReportsV1([FromBody] TemplateV1 v1template)
         {
+            if (v1template == null)
+                return BadRequest("Template not provided.");
             // Check to see if valid template.
             if ((null == v1template.Data) && (string.IsNullOrEmpty(v1template.Uri))) {
                 if (Log.IsDebugEnabled) {
@@ -162,6 +164,8 @@ namespace RESTfulEngine.Controllers {
         [Route("v2/document")]
         [HttpPost]
         public IHttpActionResult ReportsV2([FromBody] Template template) {
+            if (template == null)
+                return BadRequest("Template not provided.");
             if (template.ConnectionString != null)
             {
                 if (template.ConnectionString.StartsWith("file://templates/"))
