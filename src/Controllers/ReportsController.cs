@@ -168,7 +168,7 @@ namespace RESTfulEngine.Controllers {
                 return BadRequest("Template not provided.");
             if (template.ConnectionString != null)
             {
-                if (template.ConnectionString.StartsWith("file://templates/"))
+                if (template.ConnectionString.StartsWith(cachePath))
                 {
                     template.Data = GetCachedTemplateData(template.ConnectionString);
                     template.ConnectionString = null;

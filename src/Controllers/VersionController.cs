@@ -32,9 +32,9 @@ namespace RESTfulEngine.Controllers {
         {
             var versionInfo = new VersionInfo()
             {
-                ServerApiVersion = "2.0.0.0",
+                ServerApiVersion = net.obteren.VersionNumbers.REST_API_VERSION,
                 EngineVersion = net.obteren.api.csharp.Report.Version,
-                ServiceVersion = "26.3.0"
+                ServiceVersion = net.obteren.VersionNumbers.VERSION_STR
             };
             if (Log.IsDebugEnabled)
             {
