@@ -19,9 +19,9 @@ namespace RESTfulEngine.BusinessLogic {
             if (pathAndAssembly.Contains("!")) {
                 try {
                     var dll = pathAndAssembly.Substring(0, pathAndAssembly.IndexOf('!'));
-                    var asembly = Assembly.LoadFrom(dll);
+                    var assembly = Assembly.LoadFrom(dll);
                     var className = pathAndAssembly.Substring(pathAndAssembly.IndexOf('!') + 1);
-                    T t = (T)Activator.CreateInstance(asembly.GetType(className));
+                    T t = (T)Activator.CreateInstance(assembly.GetType(className));
                     return  t;
                 } catch (FileNotFoundException ex) {
                     Log.Fatal("Could not load custom dll " + pathAndAssembly, ex);

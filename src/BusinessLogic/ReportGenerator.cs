@@ -104,14 +104,14 @@ namespace RESTfulEngine.BusinessLogic
         /// <summary>
         /// Windward image formats that are Vector base. Meaning they do not use the image pixel density for rendering.
         /// </summary>
-        private readonly string[] rasterFormats = new string[] { "eps", "svg" };
+        private readonly string[] vectorFormats = new string[] { "eps", "svg" };
 
         /// <summary>
         /// Constructor for the Report Generator.
         /// </summary>
         public ReportGenerator()
         {
-            customProcessor = setCustomProcessor();
+            customProcessor = LoadCustomProcessor();
             datasourceBuilderMap = new Dictionary<string, Func<Datasource, Tuple<string, IReportDataSource>>>()
             {
                 {"ado", BuildAdoDatasource },
@@ -127,7 +127,7 @@ namespace RESTfulEngine.BusinessLogic
             };
         }
 
-        private IDocumentPostProcessor setCustomProcessor()
+        private IDocumentPostProcessor LoadCustomProcessor()
         {
             var customProcessorPath = ConfigurationManager.AppSettings["postProcessor"];
             if (!string.IsNullOrEmpty(customProcessorPath)) {
@@ -811,7 +811,7 @@ namespace RESTfulEngine.BusinessLogic
         /// <returns>if this image format is vector base</returns>
         private bool IsVectorImageFormat(string format)
         {
-            return format != null && rasterFormats.Any<string>(fmt => fmt == format);
+            return format != null && vectorFormats.Any<string>(fmt => fmt == format);
         }
 
         private Report CreateImageProcess(string format, Template template, Stream input)

@@ -41,7 +41,7 @@ namespace RESTfulEngine.BusinessLogic
             if (tempCache.containsKey(id))
             {
                 Log.Debug($"Found template {{{id}}} in template cache.");
-                return FileSystemUtils.convertResoucreToJavaModel((WindwardModels.CachedResource)tempCache.get(id));
+                return FileSystemUtils.convertResourceToJavaModel((WindwardModels.CachedResource)tempCache.get(id));
             }
 
             var resource = repo.GetResource(id);
@@ -53,7 +53,7 @@ namespace RESTfulEngine.BusinessLogic
                     tempCache.put(resource.ResourceID, resource);
                     Log.Debug($"Loaded template {{{resource.ResourceID}}} from cache repository into memory.");
                 }
-                return FileSystemUtils.convertResoucreToJavaModel(resource);
+                return FileSystemUtils.convertResourceToJavaModel(resource);
             }
             Log.Debug($"Did not fine template {{{id}}}.");
             return null;
@@ -109,7 +109,7 @@ namespace RESTfulEngine.BusinessLogic
                 resource.Data = data;
                 resource.ConnectionString = null;
             }
-            var res = FileSystemUtils.convertResoucreFromJavaModel(resource);
+            var res = FileSystemUtils.convertResourceFromJavaModel(resource);
             res.ResourceID = NormalizeResourceId(res.ResourceID);
             repo.SaveTemplate(res);
             Log.Debug($"Added template {{{resource.ResourceID}}} to cache repository.");

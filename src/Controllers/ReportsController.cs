@@ -242,7 +242,7 @@ namespace RESTfulEngine.Controllers {
         {
             string resourceCacheID = connectionString.Substring(cachePath.Length); // can be a UUID
 
-            var resource = DocumentRepository.FileSystemUtils.convertResoucreFromJavaModel(ResourceCache.getResourceFromCache(resourceCacheID, true));
+            var resource = DocumentRepository.FileSystemUtils.convertResourceFromJavaModel(ResourceCache.getResourceFromCache(resourceCacheID, true));
             return resource != null ? resource.Data : null;
         }
 

@@ -43,7 +43,7 @@ namespace RESTfulEngine.Controllers
                 }
 
                 Log.Debug("Adding template {" + template.ResourceID + "} to cache repository.");
-                ResourceCache.AddTemplate(FileSystemUtils.convertResoucreToJavaModel(template));
+                ResourceCache.AddTemplate(FileSystemUtils.convertResourceToJavaModel(template));
                 return Content(HttpStatusCode.Accepted, new CachedResource());
             }
             catch (Exception ex)
@@ -67,7 +67,7 @@ namespace RESTfulEngine.Controllers
                 }
 
                 Log.Debug("Getting template {" + template_ID + "} from cache repository.");
-                CachedResource template = FileSystemUtils.convertResoucreFromJavaModel(ResourceCache.getResourceFromCache(template_ID, false));
+                CachedResource template = FileSystemUtils.convertResourceFromJavaModel(ResourceCache.getResourceFromCache(template_ID, false));
                 //Return the template if it exists, otherwise return an error
                 if (template != null)
                 {

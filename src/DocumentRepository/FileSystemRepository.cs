@@ -39,12 +39,12 @@ namespace RESTfulEngine.DocumentRepository
             if (!Directory.Exists(ReportsDir))
                 Directory.CreateDirectory(ReportsDir);
 
-            Int32 days;
-            if (!Int32.TryParse(System.Configuration.ConfigurationManager.AppSettings["hours-delete-jobs"] ?? "", out days))
-                days = 24;
+            Int32 hours;
+            if (!Int32.TryParse(System.Configuration.ConfigurationManager.AppSettings["hours-delete-jobs"] ?? "", out hours))
+                hours = 24;
             else
-                days = Math.Max(1, days);
-            this.timeSpanDeleteOldJobs = TimeSpan.FromHours(days);
+                hours = Math.Max(1, hours);
+            this.timeSpanDeleteOldJobs = TimeSpan.FromHours(hours);
             this.timeSpanCheckOldJobs = TimeSpan.FromMinutes(this.timeSpanDeleteOldJobs.TotalMinutes / 24);
             this.datetimeLastCheckOldJobs = System.DateTime.Now;
             this.queueRequests = new ConcurrentQueue<Tuple<Template, RepositoryStatus.REQUEST_TYPE>>();
@@ -90,7 +90,7 @@ namespace RESTfulEngine.DocumentRepository
 
                 // reset all unfinished jobs in the .generating state back to pending
                 int cnt = 0;
-                int failormed = 0;
+                int failed = 0;
                 foreach (string s in Directory.EnumerateFiles(ReportsDir, "*.generating"))
                 {
                     RepositoryStatus.JOB_STATUS jobStatus;
@@ -115,12 +115,12 @@ namespace RESTfulEngine.DocumentRepository
                             catch (Exception ex)
                             {
                                 Kailua.net.windward.utils.Trap.trap();
-                                failormed++;
+                                failed++;
                                 if (Log.IsWarnEnabled) Log.Warn("Move(" + s + ", " + nfilename + ") failed due to " + ex.Message +
                                     ". Job will be lost.", ex);
                             }
                             if (Log.IsInfoEnabled) Log.Info(string.Format("Repository reverted {0} jobs back to pending.", cnt) +
-                                (failormed == 0 ? "" : string.Format(" Failed to revert {0} jobs.", failormed)));
+                                (failed == 0 ? "" : string.Format(" Failed to revert {0} jobs.", failed)));
                         }
                     }
                 }

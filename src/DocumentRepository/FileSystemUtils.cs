@@ -129,7 +129,7 @@ namespace RESTfulEngine.DocumentRepository
             return result;
         }
 
-        public static CachedResource convertResoucreFromJavaModel(access.CachedResource resource)
+        public static CachedResource convertResourceFromJavaModel(access.CachedResource resource)
         {
             // Copies the four fields across unchanged. Data is assigned by reference, so both
             // models share the same buffer. A missing resource stays missing.
@@ -145,7 +145,7 @@ namespace RESTfulEngine.DocumentRepository
             return wResource;
         }
 
-        public static access.CachedResource convertResoucreToJavaModel(CachedResource resource)
+        public static access.CachedResource convertResourceToJavaModel(CachedResource resource)
         {
             access.CachedResource jResource = new access.CachedResource()
             {
