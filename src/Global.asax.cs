@@ -155,9 +155,8 @@ namespace RESTfulEngine
             get
             {
                 AssemblyName name = new AssemblyName(Assembly.GetExecutingAssembly().FullName);
-                string result = string.Format("{0}.{1}.{2}.{3}", name.Version.Major, name.Version.Minor,
+                return string.Format("{0}.{1}.{2}.{3}", name.Version.Major, name.Version.Minor,
                     name.Version.Build, name.Version.Revision);
-                return result;
             }
         }
     }

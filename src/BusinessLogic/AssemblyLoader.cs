@@ -21,8 +21,7 @@ namespace RESTfulEngine.BusinessLogic {
                     var dll = pathAndAssembly.Substring(0, pathAndAssembly.IndexOf('!'));
                     var assembly = Assembly.LoadFrom(dll);
                     var className = pathAndAssembly.Substring(pathAndAssembly.IndexOf('!') + 1);
-                    T t = (T)Activator.CreateInstance(assembly.GetType(className));
-                    return  t;
+                    return (T)Activator.CreateInstance(assembly.GetType(className));
                 } catch (FileNotFoundException ex) {
                     Log.Fatal("Could not load custom dll " + pathAndAssembly, ex);
                     throw;

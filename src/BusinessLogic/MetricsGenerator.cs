@@ -15,8 +15,7 @@ namespace RESTfulEngine.BusinessLogic
             var doc = LoadTemplate(template);
             // The license comes from the request header of the template, not from server
             // configuration.
-            var m = Report.GetMetrics(doc, false, template.LicenseFromHeader, false);
-            return m;
+            return Report.GetMetrics(doc, false, template.LicenseFromHeader, false);
         }
 
         /// <summary>

@@ -381,7 +381,7 @@ namespace RESTfulEngine.BusinessLogic
                         Log.Error("Using unrecognized datasource.Type=" + ds.Type);
                         throw new ReportGeneratorException("Using unrecognized datasource.Type=" + ds.Type);
                     }
-                    Tuple<string, IReportDataSource> dsToProcess = (Tuple<string, IReportDataSource>)datasourceBuilderMap[type](ds);
+                    Tuple<string, IReportDataSource> dsToProcess = datasourceBuilderMap[type](ds);
 
                     var namedDataSource = dsToProcess.Item1;
                     var builtDataSource = dsToProcess.Item2;
@@ -711,7 +711,7 @@ namespace RESTfulEngine.BusinessLogic
                 throw new ReportGeneratorException(string.Format("Invalid OutputFormat: [{0}]", format));
             }
 
-            Report process = (Report)processMap[format](input, output);
+            Report process = processMap[format](input, output);
 
             if (process is ReportHtml)
             {

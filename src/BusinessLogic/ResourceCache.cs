@@ -103,10 +103,8 @@ namespace RESTfulEngine.BusinessLogic
                 if (!Uri.TryCreate(resource.ConnectionString, UriKind.Absolute, out sourceUri)
                     || (sourceUri.Scheme != Uri.UriSchemeHttp && sourceUri.Scheme != Uri.UriSchemeHttps))
                     throw new ArgumentException("Resource location must be an absolute http or https URL.", nameof(resource));
-                byte[] data;
                 using (WebClient webClient = new WebClient())
-                    data = webClient.DownloadData(sourceUri);
-                resource.Data = data;
+                    resource.Data = webClient.DownloadData(sourceUri);
                 resource.ConnectionString = null;
             }
             var res = FileSystemUtils.convertResourceFromJavaModel(resource);

@@ -15,15 +15,13 @@ namespace RESTfulEngine.BusinessLogic
         public byte[] GetTagTree(Template template)
         {
             var stream = LoadTemplate(template);
-            byte[] rtn;
             // The output stream is disposed here; the bytes are copied out with ToArray before
             // that happens.
             using (MemoryStream msOut = new MemoryStream())
             {
                 Report.GetTagTree(stream, msOut, template.LicenseFromHeader);
-                rtn = msOut.ToArray();
+                return msOut.ToArray();
             }
-            return rtn;
         }
 
 	    /// <summary>

@@ -16,10 +16,9 @@ namespace RESTfulEngine.Controllers {
         [HttpGet]
         [ApiExplorerSettings(IgnoreApi = true)]
         public VersionInfo VersionV1() {
-            var versionInfo = new VersionInfo() {
+            return new VersionInfo() {
                 ServerApiVersion = "1.2.0"
             };
-            return versionInfo;
         }
 
         /// <summary>

@@ -631,8 +631,7 @@ namespace RESTfulEngine.DocumentRepository
             string path = FileSystemUtils.GetFullFilename(guid + ".docPerformance");
             if (!File.Exists(path))
                 return new DocumentPerformance(guid);
-            DocumentPerformance dp = (DocumentPerformance)FileSystemUtils.ReadDataContractFromFile(path, typeof(DocumentPerformance));
-            return dp;
+            return (DocumentPerformance)FileSystemUtils.ReadDataContractFromFile(path, typeof(DocumentPerformance));
         }
         #endregion
 
@@ -761,7 +760,7 @@ namespace RESTfulEngine.DocumentRepository
 
             if (genDoc.Pages == null)
             {
-                String uri = System.Web.HttpContext.Current.Request.Url.AbsoluteUri.ToString();
+                String uri = System.Web.HttpContext.Current.Request.Url.AbsoluteUri;
                 uri = uri.Substring(0, uri.Length - 4);
                 docMeta.Uri = uri + "file";
             }

@@ -94,8 +94,7 @@ namespace RESTfulEngine.DocumentRepository
                 // what releases the file.
                 XmlReader reader = XmlReader.Create(stream, settings);
                 DataContractSerializer ser = new DataContractSerializer(type);
-                object result = ser.ReadObject(reader);
-                return result;
+                return ser.ReadObject(reader);
             }
         }
 
@@ -135,26 +134,24 @@ namespace RESTfulEngine.DocumentRepository
             // models share the same buffer. A missing resource stays missing.
             if (resource == null)
                 return null;
-            CachedResource wResource = new CachedResource()
+            return new CachedResource()
             {
                  Data = resource.Data
                 ,ConnectionString = resource.ConnectionString
                 ,ResourceID = resource.ResourceID
                 ,FileType = resource.FileType
             };
-            return wResource;
         }
 
         public static access.CachedResource convertResourceToJavaModel(CachedResource resource)
         {
-            access.CachedResource jResource = new access.CachedResource()
+            return new access.CachedResource()
             {
                 Data = resource.Data
                , ConnectionString = resource.ConnectionString
                , ResourceID = resource.ResourceID
                , FileType = resource.FileType
             };
-            return jResource;
         }
 
         /// <summary>
